@@ -55,7 +55,7 @@ public partial class Main : Node
             configHint = e.Message;
             // A fallback so the login screen can still appear; the load error is shown there
             // instead.
-            Config = new ClientConfig(ServerAddress.Local, "http://localhost:8080", "", false, Distribution.Repository);
+            Config = new ClientConfig(ServerAddress.Local, "http://localhost:8080", "", false, Distribution.Direct);
         }
 
         // Sent unless overridden by --pretend-protocol.

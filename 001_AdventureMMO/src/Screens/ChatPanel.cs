@@ -112,7 +112,7 @@ public partial class ChatPanel : VBoxContainer
                 ThemeTypeVariation = item.Kind switch
                 {
                     Chat.Kind.Global => "ChatGlobalLabel",
-                    Chat.Kind.Direct => "ChatNoteLabel",
+                    Chat.Kind.Note => "ChatNoteLabel",
                     _ => "ChatLocalLabel",
                 }
             };

@@ -1,5 +1,6 @@
 using AdventureMMO.Data;
 using AdventureMMO.Rules;
+using AdventureMMO.World;
 using Godot;
 
 namespace AdventureMMO.Screens;

@@ -387,10 +387,10 @@ public partial class WorldScreen : Node, ISessionListener
     {
         // Only one direction is taken per step; when several keys are held, the order here
         // decides: up, then down, left, right.
-        if (Input.IsActionPressed("move_up")) return Direction.Up;
-        if (Input.IsActionPressed("move_down")) return Direction.Down;
-        if (Input.IsActionPressed("move_left")) return Direction.Left;
-        if (Input.IsActionPressed("move_right")) return Direction.Right;
+        if (Input.IsActionPressed("move_up")) return Direction.North;
+        if (Input.IsActionPressed("move_down")) return Direction.South;
+        if (Input.IsActionPressed("move_left")) return Direction.West;
+        if (Input.IsActionPressed("move_right")) return Direction.East;
         return null;
     }
 
@@ -472,10 +472,10 @@ public partial class WorldScreen : Node, ISessionListener
             case ChatMessage said:
                 // Bubbles appear only for lines the chat log accepted.
                 if (chat.Received(said.SenderName, said.Text, said.Channel)
-                    && said.Channel != ChatChannel.Whisper) // heard only by whoever it was meant for
+                    && said.Channel != ChatChannel.System) // the server speaks it, nobody in view
                 {
                     world.Say(said.SenderId, Chat.Bubble(said.Text),
-                        yelling: said.Channel == ChatChannel.Yell);
+                        global: said.Channel == ChatChannel.Global);
                 }
                 chatPanel.ShowLog(chat);
                 return;

@@ -95,7 +95,7 @@ public static class Art
             // At a speed of 1 frame per second, each frame's relative duration works out to its
             // length in seconds.
             sprite.SetAnimationSpeed(tag.Name, 1.0);
-            sprite.SetAnimationLoopMode(tag.Name, SpriteFrames.LoopMode.Linear);
+            sprite.SetAnimationLoop(tag.Name, true);
             // Tag ranges are inclusive, and frames past the end of the exported list are skipped.
             for (var frame = tag.From; frame <= tag.To && frame < rects.Count; frame++)
             {

@@ -233,9 +233,9 @@ public partial class Character : Node2D
     {
         (facing, facingLeft) = direction switch
         {
-            Direction.Up => ("up", facingLeft),
-            Direction.Down => ("down", facingLeft),
-            Direction.Left => ("side", true),
+            Direction.North => ("up", facingLeft),
+            Direction.South => ("down", facingLeft),
+            Direction.West => ("side", true),
             _ => ("side", false),
         };
     }
@@ -263,7 +263,7 @@ public partial class Character : Node2D
             }
         }
         // Every pose but idle is drawn side-on; toward 0 keeps the side it already faced.
-        if (next != Pose.Idle)
+        if (next != Pose.None)
         {
             facing = "side";
             if (toward != 0)
@@ -318,7 +318,7 @@ public partial class Character : Node2D
     public void Die(SpriteFrames? deadFrames)
     {
         Dead = true;
-        pose = Pose.Idle;
+        pose = Pose.None;
         nameTag.Visible = false;
         bubble?.Hide();
         torchLight.Visible = false;
@@ -480,10 +480,10 @@ public partial class Character : Node2D
         // Walking beats a pose, so a body stepping mid-pose shows walk and takes up the pose once
         // it stands.
         var walking = sinceMoved < StopSeconds;
-        var upright = pose == Pose.Idle && (What == Kind.You || What == Kind.Player);
+        var upright = pose == Pose.None && (What == Kind.You || What == Kind.Player);
         spear.Visible = upright && held.Length > 0 && spear.Texture is not null;
         torch.Visible = upright && lit && torch.SpriteFrames is not null;
-        if (!walking && pose != Pose.Idle && frames.HasAnimation(Codes.Tag(pose)))
+        if (!walking && pose != Pose.None && frames.HasAnimation(Codes.Tag(pose)))
         {
             Play(Codes.Tag(pose), facingLeft, 1f);
             return;

@@ -101,7 +101,7 @@ public partial class MapScene : Node2D
 		//Standing cells are one sprite each, drawn in depth order
 		foreach (var sprite in sprites)
 		{
-			standing.AddChild(sprite, forceReadableName: false, internalMode: Node.InternalMode.Disabled);
+			standing.AddChild(sprite, forceReadableName: false, @internal: Node.InternalMode.Disabled);
 			sprite.Owner = scene;
 		}
 

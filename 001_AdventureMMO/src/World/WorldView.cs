@@ -499,7 +499,7 @@ public partial class WorldView : Node2D
 
     /// <summary>Is there a wolf biting close to <c>at</c>?</summary>
     bool BiterNear(Vector2 at) => others.Values.Any(o =>
-        !o.Dead && o.Pose == Pose.Biting && o.Appearance == "wolf"
+        !o.Dead && o.Pose == Pose.Bite && o.Appearance == "wolf"
         && Math.Abs(o.GlideTile.X - at.X) <= 2.5f
         && Math.Abs(o.GlideTile.Y - at.Y) <= 1.5f);
 

@@ -24,7 +24,7 @@ public sealed record ItemType(
     public bool IsEquipment => EquipSlotOf(Slot).HasValue;
 
     /// <summary>Whether it is something that is worn rather than held.</summary>
-    public bool IsWorn => EquipSlotOf(Slot) is { } slot && slot <= EquipSlot.Shield;
+    public bool IsWorn => EquipSlotOf(Slot) is { } slot && slot <= Protocol.EquipSlot.Hands;
 
     /// <summary>
     /// Parsed from Slot on every read, as are IsEquipment and IsWorn.

@@ -4,7 +4,7 @@ namespace AdventureMMO.Data;
 /// ingredients (item -> count), the station it needs if any, and how long
 /// it takes.</summary>
 public sealed record Recipe(string Id, string Name, string Makes, int Count,
-    IReadOnlyList<(string Item, int Count)> Needs,
+    IReadOnlyList<(string What, int Count)> Needs,
     string At, int Seconds)   // At is "" for hand crafting; Seconds 0 = instant
 {
     /// <summary>How close (in tiles) a player must be to a station recipe's

@@ -9,7 +9,7 @@ public sealed class TileKind
     public int Id { get; init; }
     public string Type { get; init; } = ""; // tsx type
     public Dictionary<string, string> Properties { get; init; } = new();
-    public List<(int tileId, int ms)> Animation { get; init; } = []; // in the tileset's tile ids
+    public List<(int Tile, int Duration)> Animation { get; init; } = []; // in the tileset's tile ids
     public bool Blocked =>
         Properties.TryGetValue("blocked", out var value) && value == "true";
     public string? Property(string name) => Properties.TryGetValue(name, out var value) ? value : null;

@@ -243,6 +243,6 @@ internal sealed class PinnedTlsClient : DefaultTlsClient
             if (!ok) throw new TlsFatalAlert(AlertDescription.bad_certificate);
         }
 
-        public TlsCredentials GetClientCredentials(CertificateRequest certificateRequest) => null; // no client certificates
+        public TlsCredentials GetClientCredentials(Org.BouncyCastle.Tls.CertificateRequest certificateRequest) => null; // no client certificates
     }
 }

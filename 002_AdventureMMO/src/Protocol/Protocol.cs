@@ -2,6 +2,9 @@ using System;
 
 namespace AdventureMMO.Protocol;
 
+/// <summary>A message of the wire protocol, either way.</summary>
+public interface IMessage;
+
 public sealed record ServerHello(bool Accepted, int ProtocolVersion) : IMessage;
 
 public sealed record DownloadRequest : IMessage;

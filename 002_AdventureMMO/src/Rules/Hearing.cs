@@ -4,7 +4,7 @@ using AdventureMMO.Protocol;
 namespace AdventureMMO.Rules;
 
 /// <summary>A sound to play, how loud, and the range its pitch is picked from.</summary>
-public readonly record struct Noise(string Sound, float Loudness,
+public readonly record struct Noise(string Sound, float Loudness = 1,
     float PitchLow = 1, float PitchHigh = 1);
 
 /// <summary>The ear turned on the rules: which sounds are made, how loud and at what pitch.</summary>
@@ -93,7 +93,7 @@ public sealed class Hearing
             yield return new Noise("rustle", 0.5f, 1.1f, 1.25f);
         else if (now == Pose.Gather && was != Pose.Gather)
             yield return new Noise("rustle", 0.8f, 0.95f, 1.05f);
-        else if (was == Pose.Gather && now == Pose.Stand && wasSeconds >= 0.85f)
+        else if (was == Pose.Gather && now == Pose.None && wasSeconds >= 0.85f)
             yield return new Noise("snap_branch", 0.7f, 0.92f, 1.08f);
 
         // Checked separately from the tool sounds above, so a pose change can yield both a tool

@@ -88,7 +88,7 @@ public sealed class Pack
 
     public bool CanCraft(Recipe recipe, Pose yourPose, bool atStation) =>
         // A body busy at another task cannot craft.
-        yourPose is Pose.Mining or Pose.Gathering or Pose.Butchering or Pose.Depositing ? false
+        yourPose is Pose.Butcher or Pose.Gather or Pose.Pick or Pose.Fish ? false
         : (!recipe.NeedsStation || atStation) && HasNeeds(recipe);
 
     /// <summary>What clicking a slot asks: wear or hold, light or put out, eat, or nothing.</summary>
