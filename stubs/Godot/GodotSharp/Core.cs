@@ -117,7 +117,6 @@ namespace Godot
 
         public static implicit operator NodePath(string from) => new(from);
 
-        public static implicit operator string?(NodePath? from) => from?.path;
 
         public static bool operator ==(NodePath? left, NodePath? right) => left is null ? right is null : left.Equals(right);
 
@@ -171,27 +170,15 @@ namespace Godot
         public override string ToString() => AsString();
 
         public static explicit operator bool(Variant from) => from.As<bool>();
-        public static explicit operator int(Variant from) => from.As<int>();
-        public static explicit operator long(Variant from) => from.As<long>();
         public static explicit operator float(Variant from) => from.As<float>();
-        public static explicit operator double(Variant from) => from.As<double>();
-        public static explicit operator string(Variant from) => from.AsString();
         public static explicit operator Color(Variant from) => from.As<Color>();
-        public static explicit operator Vector2(Variant from) => from.As<Vector2>();
-        public static explicit operator GodotObject(Variant from) => from.As<GodotObject>();
 
         public static implicit operator Variant(bool from) => new(from);
         public static implicit operator Variant(int from) => new(from);
-        public static implicit operator Variant(long from) => new(from);
         public static implicit operator Variant(float from) => new(from);
-        public static implicit operator Variant(double from) => new(from);
         public static implicit operator Variant(string from) => new(from);
         public static implicit operator Variant(Vector2 from) => new(from);
-        public static implicit operator Variant(Vector2I from) => new(from);
-        public static implicit operator Variant(Color from) => new(from);
         public static implicit operator Variant(GodotObject from) => new(from);
-        public static implicit operator Variant(StringName from) => new(from);
-        public static implicit operator Variant(NodePath from) => new(from);
 
         /// <summary>A value as the given type: numbers convert, nothing gives the type's default.</summary>
         internal static object? ConvertTo(object? value, System.Type type)
@@ -232,16 +219,11 @@ namespace Godot
 
         public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
-        public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
         public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
-        public static Vector2 operator *(float scale, Vector2 vec) => vec * scale;
-        public static Vector2 operator *(Vector2 left, Vector2 right) => new(left.X * right.X, left.Y * right.Y);
         public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
         public static Vector2 operator /(Vector2 vec, Vector2 divisorv) => new(vec.X / divisorv.X, vec.Y / divisorv.Y);
-        public static bool operator ==(Vector2 left, Vector2 right) => left.X == right.X && left.Y == right.Y;
-        public static bool operator !=(Vector2 left, Vector2 right) => !(left == right);
 
-        public override bool Equals(object? obj) => obj is Vector2 other && other == this;
+        public override bool Equals(object? obj) => obj is Vector2 other && other.X == X && other.Y == Y;
         public override int GetHashCode() => HashCode.Combine(X, Y);
         public override string ToString() => $"({X}, {Y})";
     }

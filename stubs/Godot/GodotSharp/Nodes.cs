@@ -53,11 +53,13 @@ public partial class Node2D : CanvasItem
     /// <summary>Position through the Node2D parents (the stand-in knows no rotation).</summary>
     public Vector2 GlobalPosition
     {
-        get => Parent is Node2D parent ? parent.GlobalPosition + parent.GlobalScale * Position : Position;
+        get => Parent is Node2D parent ? parent.GlobalPosition + Times(parent.GlobalScale, Position) : Position;
         set => Position = Parent is Node2D parent ? (value - parent.GlobalPosition) / parent.GlobalScale : value;
     }
 
-    private Vector2 GlobalScale => Parent is Node2D parent ? parent.GlobalScale * Scale : Scale;
+    private Vector2 GlobalScale => Parent is Node2D parent ? Times(parent.GlobalScale, Scale) : Scale;
+
+    private static Vector2 Times(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
 }
 
 public partial class AnimatedSprite2D : Node2D
@@ -329,7 +331,7 @@ public partial class Control : CanvasItem
         {
             var min = GetCombinedMinimumSize();
             var next = new Vector2(Math.Max(value.X, min.X), Math.Max(value.Y, min.Y));
-            if (next == size)
+            if (next.Equals(size))
                 return;
             size = next;
             Engine.Emit(Resized);

@@ -29,7 +29,7 @@ public partial class Texture2D : Texture
 
     public int GetHeight() => Dimensions.Y;
 
-    public Vector2 GetSize() => Dimensions;
+    public Vector2 GetSize() => new(Dimensions.X, Dimensions.Y);
 
     public Image GetImage() => Image.CreateEmpty(GetWidth(), GetHeight(), false, Image.Rgba8);
 
