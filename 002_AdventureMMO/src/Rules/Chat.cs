@@ -47,7 +47,7 @@ public static class ChatRules
             result.Append(rune.ToString());
             count++;
         }
-        return result.ToString();
+        return result.ToString().TrimEnd(); // a gap just before the cap would leave a space at the end
     }
 }
 
