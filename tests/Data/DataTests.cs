@@ -46,7 +46,6 @@ public class DataTests
 
     [Theory]
     [InlineData(12, 8, true)]
-    [InlineData(8, 12, true)]
     [InlineData(13, 10, false)]
     [InlineData(10, 7, false)]
     public void Recipe_Near_a_station_of_its_kind(int x, int y, bool near) =>

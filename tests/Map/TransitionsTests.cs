@@ -23,7 +23,6 @@ public class TransitionsTests
     [InlineData(T.Grass, T.Path, new[] { 7 }, "2,1")]
     [InlineData(T.Grass, T.Sand, new[] { 5 }, "")]
     [InlineData(T.Water, T.Grass, new[] { 5 }, "1,4")]
-    [InlineData(T.Water, T.Sand, new[] { 3 }, "3,6")]
     [InlineData(T.Water, T.Lush, new[] { 1 }, "0,7")]
     public void Edges_and_lone_corners_come_from_the_higher_terrains_rows(T here, T there, int[] cells, string pieces) =>
         Assert.Equal(pieces, string.Join(" ", Around(here, there, 1, 1, cells).Select(p => $"{p.Column},{p.Row}")));

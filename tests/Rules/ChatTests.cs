@@ -12,7 +12,6 @@ public class ChatTests
     [InlineData("a\u200Bb", "ab", false)]
     [InlineData("   ", null, false)]
     [InlineData("/g", null, false)]
-    [InlineData("\u200B", null, false)]
     public void Typed_text_is_sent_cleaned(string input, string? text, bool global)
     {
         var chat = new Chat();

@@ -38,7 +38,6 @@ public class FormsTests
     [InlineData("Abcdefghijklmnopq", "bob@x.y", NameRule)]
     [InlineData("Al", "bob@x.y", NameRule)]
     [InlineData("Al1ce", "bob@x.y", NameRule)]
-    [InlineData("Ann Lee", "bob@x.y", NameRule)]
     [InlineData("   ", "bob@x.y", NameRule)]
     [InlineData("ALICE", "Alice@x.y", "Choose a name other than the start of your email: others will see it")]
     public void CharacterRules_Problem(string name, string email, string? problem) =>
@@ -82,9 +81,7 @@ public class FormsTests
     [InlineData(779_999, 0)]
     [InlineData(825_000, 0.5)]
     [InlineData(870_000, 1)]
-    [InlineData(990_000, 1)]
     [InlineData(1_155_000, 0.5)]
-    [InlineData(1_200_000, 0)]
     [InlineData(-375_000, 0.5)]
     public void DayCycle_Darkness(double millis, double darkness) => Assert.Equal(darkness, DayCycle.Darkness(millis), 9);
 

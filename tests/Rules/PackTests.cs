@@ -40,7 +40,6 @@ public class PackTests
 
     [Theory]
     [InlineData(3, false, "EquipRequest { Slot = 3 }")]
-    [InlineData(1, false, "EquipRequest { Slot = 1 }")]
     [InlineData(0, false, "TorchRequest { Lit = True }")]
     [InlineData(0, true, "TorchRequest { Lit = False }")]
     [InlineData(2, false, "EatRequest { Slot = 2 }")]

@@ -59,7 +59,7 @@ public class WorldRulesTests
         var crows = new Crows(new Random(2));
         Run(crows, 30, Body);
 
-        Assert.Empty(Run(crows, 1, Body, [(3.5f, 0)]).Where(c => c.Sound == "flap"));
+        Assert.DoesNotContain(Run(crows, 1, Body, [(3.5f, 0)]), c => c.Sound == "flap");
         var calls = crows.Update(0.1f, Body, [(2, 2)], 0);
         Assert.Equal([new Call("flap", 0, 0), new Call("caw", 0, 0)], calls);
         Assert.All(crows.All, c => Assert.Equal(Crows.State.Circling, c.State));
