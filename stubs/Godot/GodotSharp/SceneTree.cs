@@ -276,8 +276,8 @@ public partial class SceneTree : MainLoop
     {
         Root.InTree = true;
         Root.Size = new Vector2I(
-            (int)ProjectSettings.GetSetting("display/window/size/viewport_width", 1152),
-            (int)ProjectSettings.GetSetting("display/window/size/viewport_height", 648));
+            ProjectSettings.GetSetting("display/window/size/viewport_width", 1152).As<int>(),
+            ProjectSettings.GetSetting("display/window/size/viewport_height", 648).As<int>());
     }
 
     /// <summary>What closing the window does: every node hears of it, then the tree quits if
