@@ -290,7 +290,10 @@ public partial class AudioStream : Resource
 {
     public AudioStream() { }
 
-    public virtual double GetLength() => 0;
+    /// <summary>Seconds, as read from the file.</summary>
+    internal double Length;
+
+    public double GetLength() => Length;
 
     /// <summary>Moves a playing sound on; true when it has just reached its end.</summary>
     internal static bool Ends(AudioStream? stream, bool playing, ref double played, double seconds)
@@ -304,8 +307,6 @@ public partial class AudioStream : Resource
 
 public partial class AudioStreamWav : AudioStream
 {
-    private long frames;
-
     public AudioStreamWav() { }
 
     public enum LoopModeEnum : long
@@ -319,14 +320,12 @@ public partial class AudioStreamWav : AudioStream
     public LoopModeEnum LoopMode { get; set; }
     public int MixRate { get; set; } = 44100;
 
-    public override double GetLength() => MixRate > 0 ? (double)frames / MixRate : 0;
-
     /// <summary>Reads the rate and the length from the RIFF header; the samples stay unread.</summary>
     internal static AudioStreamWav FromFile(string file)
     {
         var wav = new AudioStreamWav();
         var bytes = File.ReadAllBytes(file);
-        int channels = 1, bits = 16;
+        int channels = 1, bits = 16, size = 0;
         for (var at = 12; at + 8 <= bytes.Length; at += 8 + BitConverter.ToInt32(bytes, at + 4) + (BitConverter.ToInt32(bytes, at + 4) & 1))
         {
             var id = Encoding.ASCII.GetString(bytes, at, 4);
@@ -337,8 +336,9 @@ public partial class AudioStreamWav : AudioStream
                 bits = BitConverter.ToInt16(bytes, at + 22);
             }
             else if (id == "data")
-                wav.frames = BitConverter.ToInt32(bytes, at + 4) / Math.Max(1, channels * bits / 8);
+                size = BitConverter.ToInt32(bytes, at + 4);
         }
+        wav.Length = wav.MixRate > 0 ? (double)size / Math.Max(1, channels * bits / 8) / wav.MixRate : 0;
         return wav;
     }
 }

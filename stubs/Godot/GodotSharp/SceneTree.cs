@@ -294,7 +294,6 @@ public partial class SceneTree : MainLoop
     /// work, then what was queued for freeing leaves the tree.</summary>
     internal void Iterate(double delta)
     {
-        Engine.Frames++;
         frameTimes.Enqueue(Seconds);
         while (frameTimes.Peek() < Seconds - 1)
             frameTimes.Dequeue();
@@ -534,8 +533,6 @@ public partial class Tween : RefCounted
 
 public static class Engine
 {
-    internal static long Frames;
-
     public static double GetFramesPerSecond() => SceneTree.Current.FramesPerSecond;
 
     public static bool IsEditorHint() => false;
