@@ -49,8 +49,7 @@ namespace Godot
         /// <summary>Raises the C# event of that name on this object, each handler on its own.</summary>
         public Error EmitSignal(StringName signal, params Variant[] args)
         {
-            // The engine's signals have snake_case names ("text_submitted"), their events PascalCase.
-            var name = string.Concat(((string)signal!).Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
+            var name = Engine.Pascal(signal!);
             for (var type = GetType(); type != null; type = type.BaseType)
             {
                 const BindingFlags Own = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;

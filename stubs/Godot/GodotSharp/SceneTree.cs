@@ -130,7 +130,11 @@ public partial class Node : GodotObject
 
     public bool IsNodeReady() => ready;
 
-    public void QueueFree() => SceneTree.Current.Doomed.Add(this);
+    public void QueueFree()
+    {
+        if (!SceneTree.Current.Doomed.Contains(this))
+            SceneTree.Current.Doomed.Add(this);
+    }
 
     public void Reparent(Node newParent, bool keepGlobalTransform = true)
     {
@@ -211,8 +215,10 @@ public partial class Node : GodotObject
     private Node? Find(NodePath path)
     {
         var names = path.Names;
-        Node? at = names[0].Length == 0 && names.Length > 1 ? SceneTree.Current.Top : this;
-        for (var i = names[0].Length == 0 && names.Length > 1 ? 1 : 0; i < names.Length && at != null; i++)
+        var root = SceneTree.Current.Root;
+        var absolute = names.Length > 1 && names[0].Length == 0; // "/root/..."
+        Node? at = !absolute ? this : names[1] == (string)root.Name ? root : null;
+        for (var i = absolute ? 2 : 0; i < names.Length && at != null; i++)
         {
             var name = names[i];
             at = name == "" || name == "." ? at : name == ".." ? at.parent
@@ -247,7 +253,7 @@ public partial class SceneTree : MainLoop
     /// <summary>The one tree the stand-in runs.</summary>
     internal static SceneTree Current { get; } = new();
 
-    internal readonly HashSet<Node> Doomed = new();
+    internal readonly List<Node> Doomed = new();
     private readonly List<Tween> tweens = new();
     private readonly Stopwatch clock = Stopwatch.StartNew();
     private readonly Queue<double> frameTimes = new();
@@ -260,8 +266,6 @@ public partial class SceneTree : MainLoop
     public Window Root { get; } = new() { Name = "root" };
 
     public bool AutoAcceptQuit { get; set; } = true;
-
-    internal Node Top => Root;
 
     internal double Seconds => clock.Elapsed.TotalSeconds;
 
@@ -308,8 +312,8 @@ public partial class SceneTree : MainLoop
             node.EngineProcess(delta);
         while (Doomed.Count > 0)
         {
-            var node = Doomed.First();
-            Doomed.Remove(node);
+            var node = Doomed[0];
+            Doomed.RemoveAt(0);
             if (node.Freed)
                 continue;
             node.Parent?.RemoveChild(node);
@@ -526,7 +530,7 @@ public partial class Tween : RefCounted
 
     private static MemberInfo? Member(System.Type type, string snake)
     {
-        var pascal = string.Concat(snake.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
+        var pascal = Engine.Pascal(snake);
         return (MemberInfo?)type.GetProperty(pascal) ?? type.GetField(pascal);
     }
 }
@@ -558,4 +562,8 @@ public static class Engine
     }
 
     internal static void PrintError(string message) => Console.Error.WriteLine("ERROR: " + message);
+
+    /// <summary>The engine's snake_case names as the C# API spells them: "text_submitted" is TextSubmitted.</summary>
+    internal static string Pascal(string snake) =>
+        string.Concat(snake.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
 }
