@@ -21,6 +21,8 @@ internal static unsafe class Launcher
         var own = split < 0 ? args : args[..split];
         OS.UserArgs = split < 0 ? [] : args[(split + 1)..];
         var path = Array.IndexOf(own, "--path");
+        foreach (var arg in own.Where((_, i) => path < 0 || (i != path && i != path + 1)))
+            Console.Error.WriteLine($"Unknown argument: {arg} (the game's own arguments go after --)");
         ProjectSettings.Load(path >= 0 && path + 1 < own.Length ? own[path + 1] : FindProject());
 
         // The engine finds the game's exported entry point and calls it through its pointer.
@@ -28,7 +30,9 @@ internal static unsafe class Launcher
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             .Single(m => m.GetCustomAttribute<UnmanagedCallersOnlyAttribute>()?.EntryPoint == "godotsharp_game_main_init");
         var entry = (delegate* unmanaged<IntPtr, IntPtr, IntPtr, int, godot_bool>)init.MethodHandle.GetFunctionPointer();
-        if (entry(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0) != godot_bool.True)
+        // The engine's own binary is the game's "__Internal" library; the stand-in has no tables of
+        // native or managed callbacks to hand over.
+        if (entry(NativeLibrary.GetMainProgramHandle(), IntPtr.Zero, IntPtr.Zero, 0) != godot_bool.True)
         {
             Console.Error.WriteLine("The game assembly failed to initialise.");
             return 1;
