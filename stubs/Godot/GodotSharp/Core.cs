@@ -46,6 +46,11 @@ namespace Godot
 
         public GodotObject() { }
 
+        /// <summary>Each class's signal names: the game's classes add theirs.</summary>
+        public class SignalName
+        {
+        }
+
         /// <summary>Raises the C# event of that name on this object, each handler on its own.</summary>
         public Error EmitSignal(StringName signal, params Variant[] args)
         {

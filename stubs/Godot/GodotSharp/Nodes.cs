@@ -4,6 +4,10 @@ namespace Godot;
 
 public partial class CanvasItem : Node
 {
+    public new class SignalName : Node.SignalName
+    {
+    }
+
     internal CanvasItem() { }
 
     public enum TextureFilterEnum : long
@@ -43,7 +47,7 @@ public partial class Node2D : CanvasItem
 {
     public Node2D() { }
 
-    public class SignalName
+    public new class SignalName : CanvasItem.SignalName
     {
     }
 
@@ -299,6 +303,10 @@ public partial class TileMapLayer : Node2D
 
 public partial class Control : CanvasItem
 {
+    public new class SignalName : CanvasItem.SignalName
+    {
+    }
+
     private Vector2 size;
 
     public Control() { }
@@ -363,7 +371,7 @@ public partial class ColorRect : Control
 {
     public ColorRect() { }
 
-    public class SignalName
+    public new class SignalName : Control.SignalName
     {
     }
 }
@@ -385,7 +393,7 @@ public partial class LineEdit : Control
 {
     public LineEdit() { }
 
-    public class SignalName
+    public new class SignalName : Control.SignalName
     {
         public static readonly StringName TextSubmitted = "text_submitted";
     }
@@ -438,11 +446,19 @@ public partial class ProgressBar : Range
 
 public partial class Container : Control
 {
+    public new class SignalName : Control.SignalName
+    {
+    }
+
     public Container() { }
 }
 
 public partial class BoxContainer : Container
 {
+    public new class SignalName : Container.SignalName
+    {
+    }
+
     public BoxContainer() { }
 }
 
@@ -450,7 +466,7 @@ public partial class HBoxContainer : BoxContainer
 {
     public HBoxContainer() { }
 
-    public class SignalName
+    public new class SignalName : BoxContainer.SignalName
     {
     }
 }
@@ -459,7 +475,7 @@ public partial class VBoxContainer : BoxContainer
 {
     public VBoxContainer() { }
 
-    public class SignalName
+    public new class SignalName : BoxContainer.SignalName
     {
     }
 }
@@ -473,7 +489,7 @@ public partial class PanelContainer : Container
 {
     public PanelContainer() { }
 
-    public class SignalName
+    public new class SignalName : Container.SignalName
     {
     }
 }

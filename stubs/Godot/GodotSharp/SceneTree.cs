@@ -20,6 +20,10 @@ public partial class Node : GodotObject
 
     public Node() { }
 
+    public new class SignalName : GodotObject.SignalName
+    {
+    }
+
     public enum InternalMode : long
     {
         Disabled = 0,
