@@ -162,8 +162,7 @@ public sealed class GameServer : IDisposable
                 client.Send(new Pong(ping.Stamp));
                 break;
             case LoginRequest login when client.Hello && client.Email == null:
-                Login(client, login);
-                break;
+                return Login(client, login);
             case CreateCharacter create when client.Email != null && client.Character == null:
                 Create(client, create.Name);
                 break;
@@ -192,7 +191,7 @@ public sealed class GameServer : IDisposable
         return true;
     }
 
-    private void Login(Client client, LoginRequest login)
+    private bool Login(Client client, LoginRequest login)
     {
         string email = AccountRules.NormaliseEmail(login.Email);
         lock (gate)
@@ -201,11 +200,12 @@ public sealed class GameServer : IDisposable
                 : clients.Any(c => string.Equals(c.Email, email, StringComparison.OrdinalIgnoreCase)) ? LoginStatus.AlreadyOnline
                 : LoginStatus.Success;
             client.Send(new LoginResult(status, status == LoginStatus.Success ? email : ""));
-            if (status != LoginStatus.Success) return;
+            if (status != LoginStatus.Success) return false;
             client.Email = email;
             if (characters.TryGetValue(email, out var character)) Enter(client, character);
             else client.Send(new CharacterNeeded());
         }
+        return true;
     }
 
     private void Create(Client client, string requested)
