@@ -84,6 +84,7 @@ public partial class CharacterScreen : Control, ISessionListener
     }
 
     public void OnEnterWorld(EnterWorld enter) => main.ShowWorld(enter, true);
+    public void OnLoginFailed(string reason) => main.ShowLogin(reason);
     public void OnDisconnected(string reason) => main.ShowLogin(reason);
 
     private void SetBusy(bool busy)
