@@ -83,4 +83,18 @@ public class AssetTests
         Assert.Null(new MapCheck(path => Read(path)).Problem("meadow", map.Checksum));
         Assert.Contains("differs", new MapCheck(Changed).Problem("meadow", map.Checksum));
     }
+
+    [Fact]
+    public void The_torch_sidecar_tags_idle_and_lit_on_frames_it_holds()
+    {
+        // Art.Frames loads sprites/torch.json in place of torch.png; Character.SetLit plays "lit".
+        var root = System.Text.Json.JsonDocument.Parse(Read("sprites/torch.json")).RootElement;
+        int frames = root.GetProperty("frames").GetArrayLength();
+        var tags = root.GetProperty("meta").GetProperty("frameTags").EnumerateArray()
+            .ToDictionary(t => t.GetProperty("name").GetString()!, t => (t.GetProperty("from").GetInt32(), t.GetProperty("to").GetInt32()));
+
+        Assert.Equal(["idle", "lit"], tags.Keys.Order());
+        Assert.All(tags.Values, range => Assert.InRange(range.Item2, range.Item1, frames - 1));
+        Assert.True(File.Exists(Path.Combine(Root, "sprites", root.GetProperty("meta").GetProperty("image").GetString()!)));
+    }
 }
