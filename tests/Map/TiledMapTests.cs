@@ -47,6 +47,7 @@ public class TiledMapTests
     [InlineData("m", null, "maps/m.tmx", "ok", "Your copy of the map 'm' differs from the server's. Please update the game.")]
     [InlineData("m", null, null, "00", "Your copy of the map 'm' differs from the server's. Please update the game.")]
     [InlineData("x", null, null, "", null)]
+    [InlineData("../m", null, null, "", "The server sent an invalid map name")]
     public void MapCheck_Problem(string name, string? missing, string? edited, string checksum, string? expected)
     {
         var files = Files();

@@ -28,6 +28,12 @@ public class WireTests
     public void A_truncated_or_bad_string_is_refused(string hex) =>
         Assert.Throws<ProtocolException>(() => new WireReader(Convert.FromHexString(hex)).String());
 
+    [Theory]
+    [InlineData(Pose.Butcher, "butcher")]
+    [InlineData(Pose.Pick, "pick")]
+    [InlineData(Pose.Craft, "craft")]
+    public void Each_working_pose_has_its_own_tag(Pose pose, string tag) => Assert.Equal(tag, pose.Tag());
+
     [Theory, InlineData(256, false), InlineData(257, true)]
     public void Strings_over_256_chars_are_refused_both_ways(int n, bool refused)
     {

@@ -20,10 +20,10 @@ public sealed partial class MapCheck(Func<string, string?> readFile)
     // server, so reject anything that isn't a map name first - it becomes a path.
     public string? Problem(string mapName, string serverChecksum)
     {
-        // An empty checksum from the server skips the check entirely, and every map is then
-        // accepted.
-        if (serverChecksum.Length == 0) return null;
         if (!IsValidMapName(mapName)) return "The server sent an invalid map name";
+        // An empty checksum from the server skips the rest of the check, and every valid map name
+        // is then accepted.
+        if (serverChecksum.Length == 0) return null;
 
         var tmxPath = "maps/" + mapName + ".tmx";
         var tmx = readFile(tmxPath);

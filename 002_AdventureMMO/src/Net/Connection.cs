@@ -73,6 +73,7 @@ public sealed class Connection : ITransport
         {
             socket.Connect(host, port);
             Handshake(new PinnedTlsClient(pinned));
+            if (state == ConnectionState.Closed) return; // disposed during the handshake
             state = ConnectionState.Open;
             // The writer starts only after the handshake, so application data never enters the TLS
             // engine mid-handshake.
@@ -122,15 +123,19 @@ public sealed class Connection : ITransport
         var frames = new FrameBuffer();
         var chunk = new byte[64 * 1024];
         var buffer = new byte[64 * 1024];
+        // The chunk that finished the handshake may have carried application data too, so the first
+        // pass takes what the TLS engine already holds before waiting on the socket.
+        var first = true;
         while (state == ConnectionState.Open)
         {
-            int read = socket.Receive(chunk);
-            if (read <= 0) return;
+            int read = first ? 0 : socket.Receive(chunk);
+            if (read <= 0 && !first) return;
+            first = false;
 
             bool closed;
             lock (tlsLock)
             {
-                tls.OfferInput(chunk, 0, read);
+                if (read > 0) tls.OfferInput(chunk, 0, read);
                 Flush();
                 int available;
                 while ((available = tls.GetAvailableInputBytes()) > 0)

@@ -89,7 +89,7 @@ public sealed class Crows
             crow.Seconds += delta;
             MoveBy(crow, float.Cos(crow.Angle) * FlightSpeed * delta,
                          float.Sin(crow.Angle) * FlightSpeed * delta);
-            crow.Height = float.Min(FlightSpeed, crow.Height + delta);
+            crow.Height = float.Min(FlightHeight, crow.Height + delta);
             // Dropped once it has flown more than 18 tiles: at 4.5 tiles/second, after 4 seconds.
             if (crow.Seconds * FlightSpeed > 18) leaving.RemoveAt(i);
         }
