@@ -140,10 +140,11 @@ public partial class SmokeTest : Node
         {
             world.View.LookFrom = main.SmokeLook;
 
-            // Open the windows together and leave them open.
+            // Open the windows together and leave them open; the tally may already be open from the
+            // targeting step.
             if (main.SmokeWindows && !world.WindowsOpen)
             {
-                world.ToggleTally();
+                if (!world.TallyOpen) world.ToggleTally();
                 world.ToggleInventory();
                 world.ToggleCrafting();
             }

@@ -122,8 +122,8 @@ public partial class LoginScreen : Control, ISessionListener
 
     public void OnClientOutdated()
     {
-        SetBusy(false);
         outdated = true;
+        SetBusy(false);
         // Only a client this project distributed can be told where to fetch itself FROM.
         downloadButton.Visible = main!.Config.Distribution == Distribution.Direct;
         Show(main.Config.OutdatedText, "SuccessLabel");

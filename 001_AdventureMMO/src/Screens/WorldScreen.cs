@@ -173,6 +173,7 @@ public partial class WorldScreen : Node, ISessionListener
     }
 
     public bool WindowsOpen => packWindow.Visible || crafting.Visible;
+    public bool TallyOpen => tally.Visible;
 
     public void UseNearest()
     {

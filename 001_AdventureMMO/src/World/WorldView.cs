@@ -223,12 +223,11 @@ public partial class WorldView : Node2D
         // The eyes. A place to look from, when set, wins over the player.
         var eyes = LookFrom ?? player.GlideTile;
         // When a spot is set, the camera is aimed at the centre of that tile. For example, tile
-        // (3,4) gives the position (112,144).
+        // (3,4) gives the position (112,144). Clearing LookFrom makes the camera follow the player
+        // again.
+        player.GetNode<RemoteTransform2D>("CameraFollows").UpdatePosition = LookFrom is null;
         if (LookFrom is { } spot)
         {
-            // The follow transform is only switched off here and is never switched back on in this
-            // method. Clearing LookFrom leaves the camera where it last was.
-            player.GetNode<RemoteTransform2D>("CameraFollows").UpdatePosition = false;
             camera.GlobalPosition = new Vector2((spot.X + .5f) * Tile, (spot.Y + .5f) * Tile);
         }
 
