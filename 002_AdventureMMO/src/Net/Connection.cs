@@ -73,7 +73,6 @@ public sealed class Connection : ITransport
         {
             socket.Connect(host, port);
             Handshake(new PinnedTlsClient(pinned));
-            if (state == ConnectionState.Closed) return; // disposed during the handshake
             state = ConnectionState.Open;
             // The writer starts only after the handshake, so application data never enters the TLS
             // engine mid-handshake.
