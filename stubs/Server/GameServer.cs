@@ -16,7 +16,7 @@ namespace AdventureMMO.Server;
 
 public sealed class GameServer : IDisposable
 {
-    /// <summary>The one map this stand-in runs, from 001_AdventureMMO's assets.</summary>
+    /// <summary>The one map this stand-in runs, from the game's assets (Game/assets).</summary>
     public const string MapName = "meadow";
     /// <summary>Step lengths in server ticks, as the client walks (0.35 s) and runs (0.20 s).</summary>
     private const int WalkTicks = 7, RunTicks = 4;
@@ -37,7 +37,7 @@ public sealed class GameServer : IDisposable
     /// <summary>The port it listens on (a free one when started with port 0).</summary>
     public int Port { get; }
 
-    /// <param name="assets">001_AdventureMMO/assets: the map, its tilesets and the data tables.</param>
+    /// <param name="assets">Game/assets: the map, its tilesets and the data tables.</param>
     /// <param name="accountsFile">An email and a password a line; '#' starts a comment.</param>
     /// <param name="certificateFile">Where the certificate it makes is written as PEM.</param>
     public GameServer(string assets, string accountsFile, string certificateFile, int port)
@@ -74,13 +74,13 @@ public sealed class GameServer : IDisposable
         return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
     }
 
-    /// <summary>The folder holding 001_AdventureMMO, above the working folder or this program.</summary>
+    /// <summary>The folder holding Game/, above the working folder or this program.</summary>
     public static string RepositoryRoot()
     {
         foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
             for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
-                if (Directory.Exists(Path.Combine(dir.FullName, "001_AdventureMMO"))) return dir.FullName;
-        throw new DirectoryNotFoundException("No 001_AdventureMMO above " + Directory.GetCurrentDirectory());
+                if (Directory.Exists(Path.Combine(dir.FullName, "Game"))) return dir.FullName;
+        throw new DirectoryNotFoundException("No Game above " + Directory.GetCurrentDirectory());
     }
 
     public void Dispose()

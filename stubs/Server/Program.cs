@@ -13,7 +13,7 @@ for (int i = 0; i < args.Length; i++)
 string root = GameServer.RepositoryRoot();
 string? env = Environment.GetEnvironmentVariable("AMMO_ASSETS");
 string certificate = Path.Combine(string.IsNullOrEmpty(env) ? Path.Combine(root, "assets") : env, "tls", "server.crt");
-using var server = new GameServer(Path.Combine(root, "001_AdventureMMO", "assets"),
+using var server = new GameServer(Path.Combine(root, "Game", "assets"),
     Path.Combine(root, "stubs", "Server", "accounts.txt"), certificate, port);
 Console.WriteLine($"Stand-in game server on localhost:{server.Port}, certificate written to {Path.GetFullPath(certificate)}");
 Thread.Sleep(Timeout.Infinite);

@@ -13,7 +13,7 @@ public class AssetTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Game.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "001_AdventureMMO", "assets");
+        return Path.Combine(dir.FullName, "Game", "assets");
     }
 
     static string Read(string path) => File.ReadAllText(Path.Combine(Root, path));

@@ -12,7 +12,7 @@ namespace AdventureMMO.Tests.Server;
 public sealed class ServerTests : IDisposable
 {
     private const string Email = "ana@example.com", Password = "anapass";
-    private static readonly string Assets = Path.Combine(GameServer.RepositoryRoot(), "001_AdventureMMO", "assets");
+    private static readonly string Assets = Path.Combine(GameServer.RepositoryRoot(), "Game", "assets");
     private readonly string dir = Directory.CreateTempSubdirectory("ammo-server-").FullName;
     private readonly GameServer server;
     private readonly List<string> heard = [];

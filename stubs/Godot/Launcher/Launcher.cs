@@ -71,12 +71,12 @@ internal static unsafe class Launcher
         return tree.QuitCode.Value;
     }
 
-    /// <summary>001_AdventureMMO in the repository this launcher was built in.</summary>
+    /// <summary>The game's folder, Game/, in the repository this launcher was built in.</summary>
     private static string FindProject()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "001_AdventureMMO", "project.godot")))
-                return Path.Combine(dir.FullName, "001_AdventureMMO");
-        return "001_AdventureMMO";
+            if (File.Exists(Path.Combine(dir.FullName, "Game", "project.godot")))
+                return Path.Combine(dir.FullName, "Game");
+        return "Game";
     }
 }
