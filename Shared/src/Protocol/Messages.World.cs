@@ -1,6 +1,5 @@
 namespace AdventureMMO.Protocol;
 
-// ── Timebase + plant toggles -------------------------------------------
 public sealed record WorldClock(long MillisIntoDay) : IMessage;
 public sealed record TileChanged(int X, int Y, int TileGid) : IMessage;
 public sealed record PlantState(int X, int Y, bool Picked) : IMessage;
