@@ -31,7 +31,7 @@ public sealed record ClientConfig(
             // release build never calls this function.
             var developmentPem = developmentCertificate()
                 ?? throw new InvalidOperationException("No development certificate: run ./gradlew :server:devCertificate");
-            return new ClientConfig(ServerAddress.Local, "http://localhost:8080", developmentPem, IsRelease: false);
+            return new ClientConfig(ServerAddress.Local, ServerAddress.LocalWebsite, developmentPem, IsRelease: false);
         }
 
         // Blank lines and lines starting with '#' are skipped, and only the first '=' splits, so a
@@ -54,7 +54,6 @@ public sealed record ClientConfig(
         // decides how a missing server line fails.
         var server = ServerAddress.Parse(kv.GetValueOrDefault("server", ""));
         var website = ServerAddress.Website(kv.GetValueOrDefault("website", ""));
-        var pem = releaseCertificate;
         // Only lowercase "direct" and "steam" are accepted; a missing key counts as direct.
         var distribution = kv.GetValueOrDefault("distribution", "direct") switch
         {
@@ -62,6 +61,6 @@ public sealed record ClientConfig(
             "steam" => Distribution.Steam,
             var unknown => throw new InvalidOperationException("This build has an unknown distribution '" + unknown + "'. Please update the game."),
         };
-        return new ClientConfig(server, website, pem, IsRelease: true, distribution);
+        return new ClientConfig(server, website, releaseCertificate, IsRelease: true, distribution);
     }
 }

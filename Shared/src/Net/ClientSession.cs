@@ -52,7 +52,7 @@ public sealed class ClientSession
 
     /// <param name="serverAddress">The server's name or IP, and its TCP port, e.g. "play.game.example:7777".</param>
     /// <param name="clockMillis">Monotonic milliseconds for ping timing; injectable so tests are deterministic. Defaults to a Stopwatch.</param>
-    public ClientSession(string serverAddress, Func<ITransport> connect, int protocolVersion = 37, Func<long> clockMillis = null)
+    public ClientSession(string serverAddress, Func<ITransport> connect, int protocolVersion = Codec.ProtocolVersion, Func<long> clockMillis = null)
     {
         ServerAddress = serverAddress;
         this.connect = connect;

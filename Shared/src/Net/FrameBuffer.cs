@@ -6,7 +6,6 @@ namespace AdventureMMO.Net;
 public sealed class FrameBuffer
 {
     private const int FrameLength = 4;
-    private const int MaxFrameBytes = 1024 * 1024;
 
     private byte[] pending = new byte[4096];
     private int length;
@@ -30,7 +29,7 @@ public sealed class FrameBuffer
             int payload = (pending[consumed] << 24) | (pending[consumed + 1] << 16) | (pending[consumed + 2] << 8) | pending[consumed + 3];
             // A zero, negative (top bit set) or oversized length throws, and the reader closes the
             // connection. Larger than 1 MiB counts as oversized.
-            if (payload <= 0 || payload > MaxFrameBytes) throw new ProtocolException($"Invalid frame length: {payload}");
+            if (payload <= 0 || payload > Codec.MaxFrameBytes) throw new ProtocolException($"Invalid frame length: {payload}");
             // A partial frame stays buffered until the rest of its bytes arrive.
             if (length - consumed < FrameLength + payload) break;
             messages.Add(Codec.Decode(pending.AsSpan(consumed + FrameLength, payload).ToArray()));

@@ -426,7 +426,7 @@ public static class Codec
         int count = r.UnsignedByte();
         // A byte allows up to 255 entries; the 64 cap keeps a damaged frame from claiming more,
         // though the writer does not enforce it.
-        if (count > 64)
+        if (count > PlayerTally.MaxEntries)
         {
             throw new ProtocolException($"Too many tally entries: {count}");
         }
@@ -443,7 +443,7 @@ public static class Codec
     private static Ranking ReadRanking(WireReader r)
     {
         int announced = r.UnsignedByte();
-        if (announced > 10)
+        if (announced > Ranking.MaxTop)
         {
             throw new ProtocolException($"Too many ranking entries: {announced}");
         }
@@ -463,7 +463,7 @@ public static class Codec
         int sight = r.UnsignedByte();
         int count = r.UnsignedByte();
         // Same 64 cap as tally entries, before the list is sized from the count.
-        if (count > 64)
+        if (count > EntityPerception.MaxPerceived)
         {
             throw new ProtocolException($"Too many perceived entries: {count}");
         }
@@ -545,7 +545,7 @@ public static class Codec
         int length = r.Int();
         // Checked before Bytes so a huge or negative length is refused before any buffer is taken;
         // 65536 itself is allowed.
-        if (length <= 0 || length > 65536)
+        if (length <= 0 || length > DownloadChunk.MaxBytes)
         {
             throw new ProtocolException($"Bad download chunk length: {length}");
         }

@@ -46,7 +46,7 @@ public sealed class WireWriter
     {
         // The length is checked in UTF-16 units. Each unit takes at most three bytes, so 256
         // characters take at most 768 bytes, well under the 65535 that the prefix can hold.
-        if (value.Length > 256)
+        if (value.Length > Codec.MaxStringChars)
         {
             throw new ProtocolException($"String too long: {value.Length} chars");
         }
@@ -142,7 +142,7 @@ public sealed class WireReader
         _position += length;
         // Applies the same 256-character limit as the writer, so a peer cannot send longer
         // strings.
-        if (value.Length > 256)
+        if (value.Length > Codec.MaxStringChars)
         {
             throw new ProtocolException($"String too long: {value.Length} chars");
         }

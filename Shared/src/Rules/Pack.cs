@@ -19,7 +19,7 @@ public sealed class Pack
     /// </summary>
     private readonly InventorySlot?[] slots = new InventorySlot?[Slots + PouchSlots];
     /// <summary>Indexed by <see cref="EquipSlot"/>.</summary>
-    private readonly string[] worn = Enumerable.Repeat("", 7).ToArray();
+    private readonly string[] worn = Enumerable.Repeat("", Codes.EquipSlotCount).ToArray();
     public int Capacity { get; private set; } = Slots;
     public int Armour { get; private set; }
 
@@ -65,9 +65,8 @@ public sealed class Pack
             // Once a type has been marked, later slots of that type are skipped: only the first
             // torch and the first knife light up.
             if (slot == null || seen.Contains(slot.ItemType)) continue;
-            if (slot.ItemType == "torch" ? torchLit
-                : slot.ItemType == "bone_knife" ? true
-                : false)
+            if (slot.ItemType == ItemTypes.Torch ? torchLit
+                : slot.ItemType == ItemTypes.Knife)
             {
                 active[i] = true;
                 seen.Add(slot.ItemType);
@@ -77,7 +76,7 @@ public sealed class Pack
     }
 
     /// <summary>A knife is quicker than bare hands: how long this player's butchering takes.</summary>
-    public float ButcherSeconds => Have("bone_knife") > 0 ? 1f : 2f;
+    public float ButcherSeconds => Have(ItemTypes.Knife) > 0 ? 1f : 2f;
 
     /// <summary>Whether the items in a recipe's needs are here, however they are split.</summary>
     public bool HasNeeds(Recipe recipe) => recipe.Needs.All(n => Have(n.What) >= n.Count);
@@ -104,7 +103,7 @@ public sealed class Pack
         return type switch
         {
             { IsEquipment: true } => new EquipRequest(index),
-            _ when slot.ItemType == "torch" => new TorchRequest(!torchLit),
+            _ when slot.ItemType == ItemTypes.Torch => new TorchRequest(!torchLit),
             { IsFood: true } => new EatRequest(index),
             _ => null,
         };
@@ -127,16 +126,14 @@ public sealed class Pack
         // An unknown type shows its raw type string instead of a name.
         if (item == null) return slot.ItemType;
 
-        string Wear() => $"{item.Name}" +
+        return item.Name +
             (item.IsFood ? $"  (heals {item.Heals}, fills {item.Fills}%: click to eat)" : "") +
             (item.IsWorn ? $"  (armour {item.Armour}: click to wear it)" : "") +
             (item.EquipSlot == EquipSlot.Weapon ? "  (click to hold it)" : "") +
             (item.EquipSlot == EquipSlot.Pouch ? $"  (click to wear it: {PouchSlots} more slots)" : "") +
-            (item.Id == "torch"
+            (item.Id == ItemTypes.Torch
                 ? (torchLit ? "  (lit: click to put it out)" : "  (click to light it)")
                 : "  Right-click: drop");
-
-        return Wear();
     }
 
     /// <summary>The worn-slot tooltip: what is there and what clicking it does.</summary>
