@@ -103,7 +103,7 @@ public sealed class Hearing
             {
                 case "wolf": yield return new Noise("growl", 0.7f); break;
                 case "boar": yield return new Noise("grunt", 0.7f); break;
-                case "bear": yield return new Noise("growl", 0.9f, WaterLoudness, WaterLoudness); break;
+                case "bear": yield return new Noise("growl", 0.9f, 0.6f, 0.6f); break;
                 case "crab": yield return new Noise("click", 0.5f); break;
             }
     }
@@ -113,14 +113,14 @@ public sealed class Hearing
     {
         Pose.Graze => new Noise("munch", 0.3f, PitchOf(appearance), PitchOf(appearance)),
         Pose.Drink => new Noise("lap", 0.3f, PitchOf(appearance), PitchOf(appearance)),
-        Pose.Eat => new Noise("tear", DayLoudness, PitchOf(appearance), PitchOf(appearance)),
+        Pose.Eat => new Noise("tear", 0.45f, PitchOf(appearance), PitchOf(appearance)),
         Pose.Fish => new Noise("splash", 0.5f, 0.9f, 1.1f),
         _ => null,
     };
 
     /// <summary>Until the sound again (seconds).</summary>
     public static float WhileInEvery(Pose pose, Random random) =>
-        pose == Pose.Fish ? FishSeconds : 1.1f + random.NextSingle() * WaterLoudness;
+        pose == Pose.Fish ? FishSeconds : 1.1f + random.NextSingle() * 0.6f;
 
     public const float GatherSeconds = 1;
     public const float FishSeconds = 2.15f;
@@ -128,9 +128,9 @@ public sealed class Hearing
     /// <summary>The sound of a death: rabbits squeal, crabs click — the rest, a fall.</summary>
     public static Noise Died(string appearance) => appearance switch
     {
-        "rabbit" => new Noise("squeal", WaterLoudness),
+        "rabbit" => new Noise("squeal", 0.6f),
         "crab" => new Noise("click", 0.5f, 0.7f, 0.7f),
-        _ => new Noise("fall", WaterLoudness, PitchOf(appearance), PitchOf(appearance)),
+        _ => new Noise("fall", 0.6f, PitchOf(appearance), PitchOf(appearance)),
     };
 
     public static Noise? Step(string appearance, bool running)
