@@ -41,7 +41,7 @@ public class TransitionsTests
     {
         T?[] terrain = [T.Grass, T.Grass, T.Grass, T.Sand, T.Sand, T.Sand];
 
-        Assert.Equal([SecondWave + Top, Top, SecondWave + Top], Enumerable.Range(0, 3).Select(x => At(terrain, 3, 2, x, 1)[0].Column));
+        Assert.Equal([SecondWay + Top, Top, SecondWay + Top], Enumerable.Range(0, 3).Select(x => At(terrain, 3, 2, x, 1)[0].Column));
     }
 
     [Theory]

@@ -81,13 +81,13 @@ public sealed class Roofs
                 foreach (var (tx, ty, here, there) in sides)
                 {
                     if (tx < 0 || tx >= width || ty < 0 || ty >= height) continue;
-                    var there_at = ty * width + tx;
+                    var thereAt = ty * width + tx;
                     // A wall on either side stops the fill, so one tile's mask is enough to
                     // separate two rooms.
-                    var seal = (edges[at] & here) == 0 && (edges[there_at] & there) == 0;
-                    if (!covered[there_at] || !seal || roofOf[there_at] >= 0) continue;
-                    roofOf[there_at] = first;
-                    pending.Enqueue(there_at);
+                    var seal = (edges[at] & here) == 0 && (edges[thereAt] & there) == 0;
+                    if (!covered[thereAt] || !seal || roofOf[thereAt] >= 0) continue;
+                    roofOf[thereAt] = first;
+                    pending.Enqueue(thereAt);
                 }
             }
         }
@@ -137,10 +137,10 @@ public sealed class Roofs
 
         // Moving onto or off an eave changes the holes with no fade, so that alone counts as a
         // change.
-        var wasBehind = behindX0 != behindX || behindY0 != behindY;
+        var behindMoved = behindX0 != behindX || behindY0 != behindY;
         // The fade is linear: with a 0.3 s fade, a 0.1 s frame moves an opacity by about 0.33.
         var step = delta / FadeSeconds;
-        var changed = wasBehind;
+        var changed = behindMoved;
         for (var k = 0; k < opacity.Length; k++)
         {
             var target = k == covering ? 0f : 1f;

@@ -11,7 +11,7 @@ public static class Transitions
     public const int Top = 0, Right = 1, Bottom = 2, Left = 3;
     public const int TopRight = 4, BottomRight = 5, BottomLeft = 6, TopLeft = 7;
     /// <summary>How far along the second way the four single edges are drawn in begins.</summary>
-    public const int SecondWave = 8;
+    public const int SecondWay = 8;
     public const int Columns = 12, Rows = 8;
 
     /// <summary>
@@ -87,7 +87,7 @@ public static class Transitions
             int row = RowOf(there) + (here == Terrain.Water ? ShoreRows : 0);
             // which of the two ways these edges are drawn in — chosen by place, so it stays
             // the same from one paint to the next
-            int secondWay = Mod(x * 5 + y * 3, 2) * SecondWave;
+            int secondWay = Mod(x * 5 + y * 3, 2) * SecondWay;
             bool top = Is(terrain, width, height, x, y - 1, there);
             bool right = Is(terrain, width, height, x + 1, y, there);
             bool bottom = Is(terrain, width, height, x, y + 1, there);

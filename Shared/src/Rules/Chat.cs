@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using AdventureMMO.Protocol;
-using ChatSend = AdventureMMO.Protocol.ChatSend;
 
 namespace AdventureMMO.Rules;
 
@@ -138,8 +137,8 @@ public sealed class Chat
         {
             return false;
         }
-        bool @global = channel == ChatChannel.Global;
-        Add((@global ? "[All] " : "") + senderName + ": " + text, @global ? Kind.Global : Kind.Local);
+        bool global = channel == ChatChannel.Global;
+        Add((global ? "[All] " : "") + senderName + ": " + text, global ? Kind.Global : Kind.Local);
         return true;
     }
 

@@ -40,14 +40,14 @@ public sealed class Crows
         var calls = new List<Call>();
         // Flocks persist and new ones form only while darkness is zero or below. Any darkness
         // above zero sends every flock off.
-        var night = darkness <= 0;
+        var daylight = darkness <= 0;
 
         // flocks whose bodies are gone, or caught by the dark, fly off; new bodies get their crows
         foreach (var id in flocks.Keys.ToList())
         {
             // A flock stays only if it is not dark and its body is still listed. Otherwise each
             // crow gets a random heading and joins the leavers.
-            if (night && bodies.ContainsKey(id)) continue;
+            if (daylight && bodies.ContainsKey(id)) continue;
             foreach (var crow in flocks[id])
             {
                 crow.State = State.Leaving;
@@ -67,7 +67,7 @@ public sealed class Crows
             var age = bodyAges[id] = bodyAges.GetValueOrDefault(id) + delta;
             // At most one flock per body. Once its crows have left, a new flock can form if the
             // body is still listed and the light allows.
-            if (night && !flocks.ContainsKey(id) && age >= ArriveAfter)
+            if (daylight && !flocks.ContainsKey(id) && age >= ArriveAfter)
                 flocks[id] = NewFlock(id, bx, by);
             if (!flocks.TryGetValue(id, out var crows)) continue;
 
