@@ -41,7 +41,7 @@ public partial class Main : Node
         ui = GetNode<CanvasLayer>("Ui");
         Version = ReadVersion();
 
-        var configHint = (string?)null;
+        string? configHint = null;
         try
         {
             // The installation's own settings and cert; the repository's cert is read only on demand.
@@ -55,14 +55,13 @@ public partial class Main : Node
             configHint = e.Message;
             // A fallback so the login screen can still appear; the load error is shown there
             // instead.
-            Config = new ClientConfig(ServerAddress.Local, "http://localhost:8080", "", false, Distribution.Direct);
+            Config = new ClientConfig(ServerAddress.Local, ServerAddress.LocalWebsite, "", false, Distribution.Direct);
         }
 
         // Sent unless overridden by --pretend-protocol.
-        int pretend = 37;
-        foreach (var raw in OS.GetCmdlineUserArgs())
+        int pretend = Protocol.Codec.ProtocolVersion;
+        foreach (var arg in OS.GetCmdlineUserArgs())
         {
-            var arg = raw;
             // Everything after the first '=', so a value may itself contain '='; flags without one
             // get an empty value.
             var value = arg.Contains('=') ? arg[(arg.IndexOf('=') + 1)..] : "";
@@ -85,7 +84,7 @@ public partial class Main : Node
                 // Needs exactly "x,y" with integers; a malformed value throws out of _Ready.
                 SmokeLook = new Vector2I(int.Parse(xy[0]), int.Parse(xy[1]));
             }
-            else GD.PushWarning($"Unknown argument: {raw}");
+            else GD.PushWarning($"Unknown argument: {arg}");
         }
 
         // Copied into a local so the connection factory captures the settings as they are now, not

@@ -131,7 +131,7 @@ public partial class SmokeTest : Node
         {
             // Both of these run on every frame after one second, so the clock stays pinned at deep
             // night for the rest of the run.
-            world.DayNight.MillisIntoDay = 990_000;
+            world.DayNight.MillisIntoDay = DayCycle.Midnight;
             world.OnWorldMessage(new EntityLight(main.Session.PlayerId, true));
         }
 
@@ -183,10 +183,10 @@ public partial class SmokeTest : Node
                         && world.ChatPanel.ShownLines.Any(line => line.EndsWith($": {Hello}"));
 
             // Every step sent has been answered, unless this is the death run.
-            var heardFriendly = main.SmokeDeath || world.Unanswered == 0;
+            var allAnswered = main.SmokeDeath || world.Unanswered == 0;
 
             // Everything in the run has to hold for it to pass.
-            var outcome = heardFriendly
+            var outcome = allAnswered
                           && tile == world.ServerTile
                           && world.StepsSent > 0
                           && world.RankingSeen

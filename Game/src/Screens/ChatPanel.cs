@@ -32,8 +32,8 @@ public partial class ChatPanel : VBoxContainer
         typing = GetNode<Control>("%Typing");
         edit = GetNode<LineEdit>("%Edit");
 
-        edit.PlaceholderText = "Enter to say it to those around you, /g for everyone, Esc to cancel.";
-        edit.MaxLength = 200;
+        edit.PlaceholderText = Chat.Hint;
+        edit.MaxLength = ChatRules.MaxChars;
         edit.TextSubmitted += text =>
         {
             Close();
@@ -70,7 +70,7 @@ public partial class ChatPanel : VBoxContainer
         {
             // The running fade is stopped before the line is made opaque again, otherwise the
             // tween would keep lowering alpha.
-            Tweens(line)?.Kill();
+            FadeTween(line)?.Kill();
             line.Modulate = Colors.White;
         }
     }
@@ -151,6 +151,6 @@ public partial class ChatPanel : VBoxContainer
             .SetDelay(Mathf.Max(0f, ShowSeconds - age));
     }
 
-    private static Tween Tweens(Label line) =>
+    private static Tween FadeTween(Label line) =>
         line.HasMeta("fade") ? line.GetMeta("fade").As<Tween>() : null;
 }

@@ -31,21 +31,21 @@ public partial class LoginScreen : Control, ISessionListener
 
     public override void _Ready()
     {
-        email = GetNode<LineEdit>(new NodePath("%Email"));
-        password = GetNode<LineEdit>(new NodePath("%Password"));
-        loginButton = GetNode<Button>(new NodePath("%LoginButton"));
-        downloadButton = GetNode<Button>(new NodePath("%DownloadButton"));
-        status = GetNode<Label>(new NodePath("%Status"));
+        email = GetNode<LineEdit>("%Email");
+        password = GetNode<LineEdit>("%Password");
+        loginButton = GetNode<Button>("%LoginButton");
+        downloadButton = GetNode<Button>("%DownloadButton");
+        status = GetNode<Label>("%Status");
 
         loginButton.Pressed += Submit;
         email.TextSubmitted += _ => password.GrabFocus();
         password.TextSubmitted += _ => Submit();
         downloadButton.Pressed += () => OpenWebsite("/download");
-        GetNode<LinkButton>(new NodePath("%Register")).Pressed += () => OpenWebsite("/register");
-        GetNode<LinkButton>(new NodePath("%Forgot")).Pressed += () => OpenWebsite("/forgot");
+        GetNode<LinkButton>("%Register").Pressed += () => OpenWebsite("/register");
+        GetNode<LinkButton>("%Forgot").Pressed += () => OpenWebsite("/forgot");
 
         // Reads main at _Ready, so Setup must be called before the screen enters the tree.
-        GetNode<Label>(new NodePath("%ServerInfo")).Text =
+        GetNode<Label>("%ServerInfo").Text =
             $"Server: {main!.Session.ServerAddress}    Version {main.Version}";
 
         // An empty message still goes through ShowError, so the status line starts in the error

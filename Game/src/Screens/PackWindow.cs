@@ -41,7 +41,7 @@ public partial class PackWindow : HBoxContainer
 		equipmentHint = GetNode<Label>("Equipment/HintSpot/Hint");
 		PackedScene scene = GD.Load<PackedScene>("res://scenes/ItemSlot.tscn");
 		Node slots = GetNode("%Slots");
-		inventory = new ItemSlot[25];
+		inventory = new ItemSlot[Codes.InventoryMaxSlots];
 		for (int index = 0; index < inventory.Length; index++)
 		{
 			ItemSlot slot = scene.Instantiate<ItemSlot>();
@@ -58,7 +58,7 @@ public partial class PackWindow : HBoxContainer
 			};
 			inventory[index] = slot;
 		}
-		equipment = new ItemSlot[7];
+		equipment = new ItemSlot[Codes.EquipSlotCount];
 		Node figure = GetNode("Equipment/Panel/Rows/Figure");
 		foreach (ItemSlot slot in figure.GetChildren().OfType<ItemSlot>())
 		{
@@ -102,7 +102,7 @@ public partial class PackWindow : HBoxContainer
 			SpriteFrames frames = type == null ? null : Art.Frames(type.Sprite);
 			// Only an active torch whose sprite has a "lit" animation plays it; every other item
 			// shows its idle frame.
-			bool lit = active[index] && content?.ItemType == "torch" && frames != null && frames.HasAnimation("lit");
+			bool lit = active[index] && content?.ItemType == ItemTypes.Torch && frames != null && frames.HasAnimation("lit");
 			// The last argument is false only when a slot holds an item type the item list does
 			// not know.
 			slot.ShowItem(frames, frames == null ? "" : lit ? "lit" : Art.Idle(frames), content?.Count ?? 0, content == null || type != null);

@@ -7,7 +7,6 @@ using AdventureMMO.Net;
 using AdventureMMO.Protocol;
 using AdventureMMO.Rules;
 using AdventureMMO.World;
-using Codes = AdventureMMO.Protocol.Codes;
 
 namespace AdventureMMO.Screens;
 
@@ -86,12 +85,9 @@ public partial class WorldScreen : Node, ISessionListener
         info = GetNode<Label>("%Info");
         help = GetNode<Label>("%Help");
         legend = GetNode<Label>("%Legend");
-        legend.Text = "AI debug: line + box = where it heads     gold diamond = its anchor (home), "
-            + "its line green near it, red when pulled hard";
+        legend.Text = AiDebug.Legend;
         inspectLegend = GetNode<Label>("%InspectLegend");
-        inspectLegend.Text = "Right-click an animal: what it notices (circle = how far it sees, "
-            + "yellow = sees, orange = hears roughly where, x = remembers) and its leash "
-            + "(gold diamonds: leash, and twice it = how far it goes)";
+        inspectLegend.Text = AiDebug.InspectLegend;
         leave = GetNode<LeaveBox>("%Leave");
         leave.LogoutPressed += () => main.Session.Logout();
         welcome = GetNode<Label>("%Welcome");
@@ -278,7 +274,7 @@ public partial class WorldScreen : Node, ISessionListener
         }
         else if (input.IsActionPressed("volume_down") || input.IsActionPressed("volume_up"))
         {
-            SoundSettings.ChangeVolume(input.IsActionPressed("volume_up") ? 0.1f : -0.1f);
+            SoundSettings.ChangeVolume(input.IsActionPressed("volume_up") ? SoundSettings.Step : -SoundSettings.Step);
             Notice(SoundSettings.Text, "HudLabel");
         }
         else if (input.IsActionPressed("mute"))
@@ -377,10 +373,9 @@ public partial class WorldScreen : Node, ISessionListener
         // Running shortens each step from 0.35 to 0.20 seconds, so the same key held for one
         // second gives about 5 tiles instead of about 3.
         me.StepTo(target, run ? RunStepSeconds : WalkStepSeconds);
-        // The running step sound lasts as long as a walking step (0.35 seconds) and is pitched a
-        // little higher.
+        // The running step sound is louder than a walking one and pitched a little higher.
         world.Sounds.Here(run
-            ? new Noise("step", WalkStepSeconds, 1.08f, 1.08f)
+            ? new Noise("step", 0.35f, 1.08f, 1.08f)
             : new Noise("step", 0.22f, 1, 1)); // yours, here: no falloff
     }
 
