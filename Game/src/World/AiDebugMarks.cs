@@ -11,7 +11,7 @@ namespace AdventureMMO.World;
 /// the sight, the leash and what the actor perceives appear on a pick.</summary>
 public partial class AiDebugMarks : Node2D
 {
-    const int Tile = 32;
+    const int Tile = MapScene.Tile;
     const int CircleSides = 64;
     const int HeardSides = 24;
 
@@ -141,8 +141,8 @@ public partial class AiDebugMarks : Node2D
             var centre = Centre(placed.X, placed.Y);
             // The pull colour is judged on whole tiles, so the actor's gliding position is rounded
             // to its nearest tile first.
-            var pad = new Vector2I(Mathf.RoundToInt(who.GlideTile.X), Mathf.RoundToInt(who.GlideTile.Y));
-            anchorLine.DefaultColor = ToColor(AiDebug.PullColour(pad.X, pad.Y, placed.X, placed.Y, leashTiles));
+            var nearest = new Vector2I(Mathf.RoundToInt(who.GlideTile.X), Mathf.RoundToInt(who.GlideTile.Y));
+            anchorLine.DefaultColor = ToColor(AiDebug.PullColour(nearest.X, nearest.Y, placed.X, placed.Y, leashTiles));
             anchorLine.Points = new[] { me, centre };
             anchorDiamond.Points = Diamond(centre, 0.35f);
             // A diamond is the set of points at one step-count from the anchor. The extra half

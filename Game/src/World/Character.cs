@@ -8,7 +8,7 @@ namespace AdventureMMO.World;
 /// <summary>Someone's body: a player, a monster or a dropped item lying around.</summary>
 public partial class Character : Node2D
 {
-    private const int Pixels = 32;
+    private const int Pixels = MapScene.Tile;
     private const float StopSeconds = 0.12f;
     private static readonly Color OtherPlayerTint = new(0.6f, 0.8f, 1f);
     private static readonly Color UnknownTint = new(1f, 0.3f, 1f);
@@ -192,13 +192,13 @@ public partial class Character : Node2D
     /// <summary>A step onto the next tile, gliding while they walk.</summary>
     public void StepTo(Vector2I tile, float seconds)
     {
-        var f = tile - Tile;
-        if (f != Vector2I.Zero)
+        var step = tile - Tile;
+        if (step != Vector2I.Zero)
         {
-            facing = f.X != 0 ? "side" : f.Y < 0 ? "up" : "down";
-            if (f.X != 0)
+            facing = step.X != 0 ? "side" : step.Y < 0 ? "up" : "down";
+            if (step.X != 0)
             {
-                facingLeft = f.X < 0;
+                facingLeft = step.X < 0;
             }
         }
         Tile = tile;
@@ -206,14 +206,14 @@ public partial class Character : Node2D
         // the body would stutter.
         glide?.Kill();
         // A step that is not a step (a block between, a portal)
-        if (Math.Abs(f.X) + Math.Abs(f.Y) > 1)
+        if (Math.Abs(step.X) + Math.Abs(step.Y) > 1)
         {
             SnapTo(tile);
             return;
         }
         stepSeconds = seconds;
         glide = CreateTween();
-        glide.TweenProperty(this, "position", (Vector2)Feet(tile), seconds);
+        glide.TweenProperty(this, "position", Feet(tile), seconds);
         // Resetting here keeps the walk animation on from the first frame, before _Process sees
         // the glide running.
         sinceMoved = 0;
@@ -307,7 +307,7 @@ public partial class Character : Node2D
         lit = isLit;
         torchLight.Visible = lit && !Dead;
         // The torch frames load once, on the first lighting, and are kept after it goes out.
-        if (lit && torch.SpriteFrames is null && items.Get("torch") is { } type)
+        if (lit && torch.SpriteFrames is null && items.Get(ItemTypes.Torch) is { } type)
         {
             torch.SpriteFrames = Art.Frames(type.Sprite);
             torch.Play("lit");

@@ -22,7 +22,7 @@ public partial class DayNight : CanvasModulate
     {
         // Wraps every 1,200,000 ms, so one full day and night cycle lasts twenty minutes of real
         // time.
-        MillisIntoDay = (MillisIntoDay + delta * 1000) % 1_200_000d;
+        MillisIntoDay = (MillisIntoDay + delta * 1000) % DayCycle.DayMillis;
         Darkness = (float)DayCycle.Darkness(MillisIntoDay);
         // Darkness 0 gives plain white (no tint); 1 gives the full Night colour; values between
         // blend linearly.

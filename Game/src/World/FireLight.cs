@@ -8,7 +8,7 @@ namespace AdventureMMO.World;
 [Tool]
 public partial class FireLight : Node2D
 {
-    private const int Pixels = 32;
+    private const int Pixels = MapScene.Tile;
     private const float GlowReach = 0.7f;
     private const float GlowStrength = 0.3f;
 
@@ -36,9 +36,9 @@ public partial class FireLight : Node2D
         if (Engine.IsEditorHint())
             return;
 
-        if (GetNodeOrNull<AudioStreamPlayer2D>("Crackle") is { } f)
+        if (GetNodeOrNull<AudioStreamPlayer2D>("Crackle") is { } crackle)
         {
-            SoundBoard.Loop(f.Stream);
+            SoundBoard.Loop(crackle.Stream);
         }
     }
 

@@ -6,7 +6,7 @@ namespace AdventureMMO.World;
 // optional shadow left on the ground.
 public partial class Flier : Node2D
 {
-    private const int Tile = 32;
+    private const int Tile = MapScene.Tile;
     private AnimatedSprite2D body;
     private Sprite2D shadow;
 

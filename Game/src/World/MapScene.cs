@@ -181,7 +181,7 @@ public partial class MapScene : Node2D
 		var tileSet = new TileSet { TileSize = new Vector2I(Tile, Tile) };
 		//Each tile's roof edge, read from the tile set's own properties
 		tileSet.AddCustomDataLayer();
-		tileSet.SetCustomDataLayerName(0, "roof_edge");
+		tileSet.SetCustomDataLayerName(0, RoofLayer.EdgeData);
 		tileSet.SetCustomDataLayerType(0, Variant.Type.String);
 
 		//Godot picks each source's id; this list maps the map's tile sets to them
@@ -213,7 +213,7 @@ public partial class MapScene : Node2D
 			foreach (var kind in set.Kinds.Values)
 				if (kind.Property("roof_edge") is { } turn)
 					source.GetTileData(new Vector2I(kind.Id % set.Columns, kind.Id / set.Columns), 0)
-						.SetCustomData("roof_edge", turn);
+						.SetCustomData(RoofLayer.EdgeData, turn);
 
 			//An animated tile gets an atlas of its own: its frames are copied side by
 			//side into one strip
@@ -254,8 +254,8 @@ public partial class MapScene : Node2D
 		if (Art.Texture("tiles/transitions.png") is { } edges)
 		{
 			var source = new TileSetAtlasSource { Texture = edges, TextureRegionSize = new Vector2I(Tile, Tile) };
-			for (var id = 0; id < 96; id++)
-				source.CreateTile(new Vector2I(id % 12, id / 12));
+			for (var id = 0; id < Transitions.Columns * Transitions.Rows; id++)
+				source.CreateTile(new Vector2I(id % Transitions.Columns, id / Transitions.Columns));
 			//AddSource appends, so this lands after the map's own tile sets
 			EdgeSource = tileSet.AddSource(source);
 		}
@@ -308,7 +308,7 @@ public partial class MapScene : Node2D
 	{
 		this.map = map;
 		ground = GetNodeOrNull<TileMapLayer>(GroundLayer);
-		groundGids = map.Layers.FirstOrDefault(layer => layer.Item1 == GroundLayer).Item2;
+		groundGids = map.Layers.FirstOrDefault(layer => layer.name == GroundLayer).data;
 		edgeLayers.Clear();
 		// Edge layers are found by consecutive names from edges0 up; a gap in the numbering stops
 		// the search, and later layers are not reattached.

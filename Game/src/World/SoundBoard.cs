@@ -14,7 +14,7 @@ public partial class SoundBoard : Node2D
     /// <summary>
     /// Pixels per tile; converts between tile and pixel positions.
     /// </summary>
-    private const int Tile = 32;
+    private const int Tile = MapScene.Tile;
     private const float RecheckSeconds = 0.3f;
 
     /// <summary>
@@ -95,11 +95,10 @@ public partial class SoundBoard : Node2D
             waterDistance = Hearing.NearestWater(waterTiles, width, height, tile.X, tile.Y);
         }
 
-        SetLoop(day, (1f - darkness) * 0.45f);
-        SetLoop(night, darkness * 0.55f);
-        // The water bed falls off with distance using the range 8 passed here, far shorter than
-        // HearingTiles.
-        SetLoop(water, Hearing.Nearness(waterDistance, 8) * 0.6f);
+        SetLoop(day, (1f - darkness) * Hearing.DayLoudness);
+        SetLoop(night, darkness * Hearing.NightLoudness);
+        // The water bed falls off with distance over WaterTiles, far shorter than HearingTiles.
+        SetLoop(water, Hearing.Nearness(waterDistance, Hearing.WaterTiles) * Hearing.WaterLoudness);
 
         if (hearing.HowlDue((float)delta, darkness)) EmitSignal(SignalName.Howl);
     }

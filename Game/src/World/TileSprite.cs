@@ -10,7 +10,7 @@ namespace AdventureMMO.World;
 public partial class TileSprite : AnimatedSprite2D
 {
     /// Pixels per side of one tile.
-    const int Pixels = 32;
+    const int Pixels = MapScene.Tile;
 
     /// Art taller than this many tiles counts as a tall model.
     public const float TallTiles = 2f;
@@ -35,7 +35,7 @@ public partial class TileSprite : AnimatedSprite2D
 
     /// Height of the current art in tiles.
     public float HeightTiles
-        => SpriteFrames is null ? 0f : Art.FrameSize(SpriteFrames, (string)Animation).Y / Pixels;
+        => SpriteFrames is null ? 0f : Art.FrameSize(SpriteFrames, Animation).Y / Pixels;
 
     public bool IsTall => HeightTiles > TallTiles;
 
@@ -49,7 +49,7 @@ public partial class TileSprite : AnimatedSprite2D
 
         // The art hangs evenly off the tile horizontally and its feet sit on the bottom
         // edge of the tile.
-        Vector2 size = Art.FrameSize(frames, (string)Animation);
+        Vector2 size = Art.FrameSize(frames, Animation);
         Centered = false;
         // Position is the bottom-centre of the tile: tile (2,3) gives (80, 128) with 32-pixel
         // tiles.
@@ -98,7 +98,7 @@ public partial class TileSprite : AnimatedSprite2D
     public bool IsBehind(Vector2 at)
     {
         // With no art the sprite counts as one tile wide, so width is never zero.
-        float width = SpriteFrames is null ? 1f : Art.FrameSize(SpriteFrames, (string)Animation).X / Pixels;
+        float width = SpriteFrames is null ? 1f : Art.FrameSize(SpriteFrames, Animation).X / Pixels;
         float left = Tile.X + 0.5f - width / 2f;
         // Only rows strictly above the sprite's own tile count, and the art's height bounds how
         // far up; the X test uses the position's column centre, so a 3-tile-wide art on tile X=10

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AdventureMMO.Map;
 using AdventureMMO.Rules;
-using static AdventureMMO.Rules.Crows;
 using static AdventureMMO.Rules.Wildlife;
 using Godot;
 
@@ -94,7 +93,7 @@ public partial class WildlifeView : Node2D
             bool flies = crow.Height > 0.05f;
             Flier fl = FlierFor(crow, this.crow, new Vector2(.5f, .15f), .22f);
             fl.ZIndex = flies ? AirZ : 0;
-            ((CanvasItem)fl.GetNode<Sprite2D>("Shadow")).Visible = flies;
+            fl.GetNode<Sprite2D>("Shadow").Visible = flies;
             fl.Place(new Vector2(crow.X, crow.Y + .3f), crow.Height, crow.Tag, crow.FacingLeft, 1f);
         }
 
@@ -103,11 +102,10 @@ public partial class WildlifeView : Node2D
             if (m.Kind == Kind.Firefly)
             {
                 // a firefly is just a light: no Flier, only its place and glow
-                Node2D FN() => firefly.Instantiate<Node2D>();
-                var fly = Find(m, FN);
+                var fly = Find(m, () => firefly.Instantiate<Node2D>());
                 // Tiles are 32 pixels; height is subtracted from y so a firefly rises on screen as
                 // it climbs.
-                fly.Position = new Vector2(m.X, m.Y + .3f - m.Height) * 32f;
+                fly.Position = new Vector2(m.X, m.Y + .3f - m.Height) * MapScene.Tile;
                 fly.Modulate = new Color(fly.Modulate, m.Glow); // alpha is the glow
                 continue;
             }

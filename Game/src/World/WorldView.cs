@@ -15,7 +15,7 @@ namespace AdventureMMO.World;
 /// </summary>
 public partial class WorldView : Node2D
 {
-    const int Tile = 32;
+    const int Tile = MapScene.Tile;
     const float BehindAlpha = 0.45f;
     const float NameTiles = 3;
     const float MinZoom = 0.5f;
@@ -323,7 +323,7 @@ public partial class WorldView : Node2D
                 {
                     // Steps are counted in server ticks at 20 per second. For example, 7 ticks is
                     // 0.35 seconds, the same as WalkStepSeconds.
-                    mover.StepTo(new Vector2I(moved.X, moved.Y), moved.StepTicks / 20f);
+                    mover.StepTo(new Vector2I(moved.X, moved.Y), moved.StepTicks / (float)Codec.TicksPerSecond);
                     // An animal with no type on file, or a player, falls back to a 7-tick walk.
                     var step = monsters.Get(mover.Appearance)?.WalkTicks ?? 7;
                     // A step quicker than its walk is heard as running.
@@ -438,9 +438,9 @@ public partial class WorldView : Node2D
                     aiDebug.Forget(died.EntityId);
                     // Its death is heard where it fell.
                     sounds.At(Hearing.Died(dying.Appearance), dying.SoundTile);
-                    var meat = monsters.Get(dying.Appearance);
+                    var monster = monsters.Get(dying.Appearance);
                     // A type with no dead sprite passes null, and an unknown type does the same.
-                    dying.Die(meat == null ? null : Art.Frames(meat.DeadSprite));
+                    dying.Die(monster == null ? null : Art.Frames(monster.DeadSprite));
                     // The global transform is kept so that the body stays where it fell while it
                     // moves under the Lying layer.
                     dying.Reparent(lying, keepGlobalTransform: true);
@@ -544,9 +544,9 @@ public partial class WorldView : Node2D
         {
             // The text after the "item:" prefix is the item type's key. For example, "item:knife"
             // looks up "knife".
-            var it = items.Get(appearance["item:".Length..]);
+            var itemType = items.Get(appearance["item:".Length..]);
             var item = Character.Make(id, Character.Kind.Item, appearance, name, tile,
-                it == null ? null : Art.Frames(it.Sprite), WalkStepSeconds, 0, 0);
+                itemType == null ? null : Art.Frames(itemType.Sprite), WalkStepSeconds, 0, 0);
             lying.AddChild(item);
             return item;
         }
@@ -558,7 +558,7 @@ public partial class WorldView : Node2D
             // Players all share one sheet; an animal is drawn from its type's.
             appearance == "player" ? Art.Frames("sprites/player.png")
                 : type == null ? null : Art.Frames(type.Sprite),
-            type?.WalkTicks / 20f ?? WalkStepSeconds, appeared.Health, appeared.MaxHealth);
+            type?.WalkTicks / (float)Codec.TicksPerSecond ?? WalkStepSeconds, appeared.Health, appeared.MaxHealth);
         scene.Standing.AddChild(who);
 
         // The pick area is what the mouse points at: an animal to attack,
