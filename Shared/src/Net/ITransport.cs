@@ -7,8 +7,8 @@ namespace AdventureMMO.Net;
 /// </summary>
 public enum ConnectionState { Connecting, Open, Closed }
 
-/// <summary>How a client transport gets its messages across (see PROTOCOL.md,
-/// Layer 5): directly over authenticated TLS, or as blobs on Steam lobby
+/// <summary>How a client transport gets its messages across:
+/// directly over authenticated TLS, or as blobs on Steam lobby
 /// messaging. The rest of the client only sees this - never sockets or Steam.</summary>
 public interface ITransport : IDisposable
 {

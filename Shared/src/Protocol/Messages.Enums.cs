@@ -14,12 +14,10 @@ public enum ChatChannel
 }
 
 /// <summary>Where to step this tick; no action means stand and look that way.</summary>
-public enum Direction { North, East, South, West }   // north is -y, matching Facing
+public enum Direction { North, East, South, West }   // north is -y, as in Codes.Delta
 
-/// <summary>A body movement and animation pose.
-/// Poses ride C2S_MOVE (held across steps) and are echoed back on the
-/// mover's S2C_SNAP (snap-only, so watchers learn of it); see
-/// PROTOCOL.md, "Actions".</summary>
+/// <summary>A body movement and animation pose, held until the next
+/// EntityPose for that entity.</summary>
 public enum Pose
 {
     /// <summary>
@@ -33,19 +31,17 @@ public enum Pose
 }
 
 /// <summary>Where an item is worn - a fixed set named by clients and the
-/// server alike (see PROTOCOL.md; C2S_DROP uses the value, plus 255 for a
-/// bag slot, as its `from`).</summary>
+/// server alike; UnequipRequest sends the value.</summary>
 public enum EquipSlot
 {
     Head, Body, Legs, Feet, Hands, Weapon,
     /// <summary>
-    /// Last value, 6; drop sources above it use 255 for a bag slot instead.
+    /// Last value, 6.
     /// </summary>
-    Pouch,   // a carried bag spilled out onto the ground (server rooms, not these clients)
+    Pouch,   // a worn bag that opens a row of pack slots
 }
 
-/// <summary>Login outcome codes (see PROTOCOL.md). Also
-/// used inside other messages' status bytes (e.g. S2C_SPELL_RESULT).</summary>
+/// <summary>Login outcome codes: the status byte of LoginResult.</summary>
 public enum LoginStatus
 {
     Success = 0,
@@ -61,7 +57,7 @@ public enum LoginStatus
     EmailNotVerified = 12,
 }
 
-/// <summary>C2S_CHARACTER outcome codes, kept apart from login codes since
+/// <summary>CreateCharacter outcome codes, kept apart from login codes since
 /// the two share wire bytes without meaning the same thing.</summary>
 public enum CharacterStatus
 {
@@ -75,7 +71,7 @@ public enum CharacterStatus
     ServerError = 5,
 }
 
-/// <summary>The state byte of S2C_DOWNLOAD, kept apart from login codes
+/// <summary>The state byte of DownloadInfo, kept apart from login codes
 /// since it shares none of their meaning.</summary>
 public enum DownloadStatus
 {
