@@ -507,7 +507,7 @@ public partial class Character : Node2D
         body.SpeedScale = speed;
         // Play only restarts on a new animation or a stopped one, so calling it each frame does
         // not reset it to frame 0.
-        if (body.Animation != (StringName)animation || !body.IsPlaying())
+        if (body.Animation != animation || !body.IsPlaying())
         {
             body.Play(animation);
         }

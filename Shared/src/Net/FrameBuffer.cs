@@ -5,7 +5,7 @@ namespace AdventureMMO.Net;
 /// <summary>Reassembles length-prefixed frames from a TCP byte stream.</summary>
 public sealed class FrameBuffer
 {
-    private const int FrameLength = 4;
+    private const int HeaderBytes = 4;
 
     private byte[] pending = new byte[4096];
     private int length;
@@ -24,16 +24,16 @@ public sealed class FrameBuffer
     {
         var messages = new List<IMessage>();
         int consumed = 0;
-        while (length - consumed >= FrameLength)
+        while (length - consumed >= HeaderBytes)
         {
             int payload = (pending[consumed] << 24) | (pending[consumed + 1] << 16) | (pending[consumed + 2] << 8) | pending[consumed + 3];
             // A zero, negative (top bit set) or oversized length throws, and the reader closes the
             // connection. Larger than 1 MiB counts as oversized.
             if (payload <= 0 || payload > Codec.MaxFrameBytes) throw new ProtocolException($"Invalid frame length: {payload}");
             // A partial frame stays buffered until the rest of its bytes arrive.
-            if (length - consumed < FrameLength + payload) break;
-            messages.Add(Codec.Decode(pending.AsSpan(consumed + FrameLength, payload).ToArray()));
-            consumed += FrameLength + payload;
+            if (length - consumed < HeaderBytes + payload) break;
+            messages.Add(Codec.Decode(pending.AsSpan(consumed + HeaderBytes, payload).ToArray()));
+            consumed += HeaderBytes + payload;
         }
         // Leftover bytes of an incomplete frame are shifted to the front so the next Add appends
         // after them.
