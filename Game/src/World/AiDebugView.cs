@@ -58,9 +58,9 @@ public partial class AiDebugView : Node2D
                 break;
             case EntityAnchor anchor:
                 ServerSends = true;
-                if (For(anchor.EntityId) is { } start)
+                if (For(anchor.EntityId) is { } marked)
                 {
-                    start.SetAnchor(anchor.X, anchor.Y);
+                    marked.SetAnchor(anchor.X, anchor.Y);
                 }
                 break;
             case EntityPerception perception:

@@ -61,7 +61,7 @@ public static class Art
     public static SpriteFrames FromAseprite(Texture2D texture, string json)
     {
         var root = JsonDocument.Parse(json).RootElement;
-        var rects = new List<(Rect2, float)>();
+        var rects = new List<(Rect2 Region, float Seconds)>();
         var frames = root.GetProperty("frames");
         // Aseprite exports frames either as an array or as a hash keyed by frame name; both are
         // read in document order.
@@ -99,7 +99,7 @@ public static class Art
             // Tag ranges are inclusive, and frames past the end of the exported list are skipped.
             for (var frame = tag.From; frame <= tag.To && frame < rects.Count; frame++)
             {
-                sprite.AddFrame(tag.Name, new AtlasTexture { Atlas = texture, Region = rects[frame].Item1 }, rects[frame].Item2);
+                sprite.AddFrame(tag.Name, new AtlasTexture { Atlas = texture, Region = rects[frame].Region }, rects[frame].Seconds);
             }
         }
         return sprite;
